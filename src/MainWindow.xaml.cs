@@ -137,8 +137,8 @@ namespace FlashTBT_100
                 txb_selectBin.Text = bin_file = filetypes[0];
             }
             
-            // If no controller is found, Close runs inside the constructor. The timers are still
-            // set up below.
+            // If no controller is found, the process exits here, as it does for an unsupported OS.
+            // A window closed inside its constructor can't be shown afterwards.
             try
             {
                 var tbtControllers = LoadControllers();
@@ -148,7 +148,7 @@ namespace FlashTBT_100
             catch (Exception)
             {
                 MessageBox.Show("Can't find TBT Controller", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
-                Close();
+                Environment.Exit(1);
             }
 
             timer1.Interval = new TimeSpan(0, 0, 0, 0, 500);    //Time interval 0.5s
@@ -937,8 +937,7 @@ namespace FlashTBT_100
         #endregion
 
         /// <summary>
-        /// The output file is created before the read. If the read fails, the file is left empty
-        /// and the stream stays open.
+        /// The output file is created before the read. If the read fails, the file is left empty.
         /// </summary>
         private void SaveFwToFile(int iTimes)
         {
@@ -956,12 +955,15 @@ namespace FlashTBT_100
                 byte[] arrByteAry = new byte[binSize];
                 arrByteAry = CurrentController.ReadFirmware(0, (uint)binSize);
                 bWriter.Write(arrByteAry);
-                bWriter.Close();
-                fStream.Close();
             }
             catch (Exception ex)
             {
                 MessageBox.Show("[ex529]: Read FW fail, " + ex.Message);
+            }
+            finally
+            {
+                bWriter.Close();
+                fStream.Close();
             }
         }
 
