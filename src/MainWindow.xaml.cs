@@ -909,7 +909,7 @@ namespace FlashTBT_100
         internal static void EnableCloseButton(IntPtr hWnd, bool bEnabled)
         {
             System.IntPtr hMenu = App.GetSystemMenu(hWnd, false /* Revert */);
-            App.EnableMenuItem(hMenu, SC_CLOSE, (uint)(bEnabled ? MF_ENABLED : MF_GRAYED));
+            App.EnableMenuItem(hMenu, SC_CLOSE, bEnabled ? MF_ENABLED : MF_GRAYED);
         }
         /// <summary>
         /// Tries up to 5 times, 3 seconds apart, and asks the system to rescan for hardware between
