@@ -375,9 +375,7 @@ namespace FlashTBT_100
                 if (bNotifyRestart == true)
                 {
                     FinishWnd dialog = new FinishWnd();
-                    var res = false;
-
-                    res = dialog.ShowDialog() ?? false;
+                    var res = dialog.ShowDialog() ?? false;
                     if (res == true)
                     {
                         //do restart
@@ -810,8 +808,7 @@ namespace FlashTBT_100
         /// </summary>
         void delg_ShwPrg(string prg)
         { 
-            int idx = -1;
-            idx = txb_msg.Text.IndexOf(" ....");
+            int idx = txb_msg.Text.IndexOf(" ....");
             if (idx != -1)
             {
                 int idx_s = 0;
@@ -918,7 +915,6 @@ namespace FlashTBT_100
         /// </summary>
         private bool FindTBTController()
         {
-            bool bResult = false;
             int iCount = 5;
             while(iCount > 0)
             {
@@ -932,7 +928,7 @@ namespace FlashTBT_100
                 Thread.Sleep(3000);
                 iCount--;
             }
-            return bResult;
+            return false;
         }
         #endregion
 
@@ -950,10 +946,8 @@ namespace FlashTBT_100
             bWriter = new BinaryWriter(fStream);
             try
             {
-                // binSize must fit in uint for the read. The array allocated here is replaced by
-                // the array ReadFirmware returns.
-                byte[] arrByteAry = new byte[binSize];
-                arrByteAry = CurrentController.ReadFirmware(0, (uint)binSize);
+                // binSize must fit in uint for the read.
+                byte[] arrByteAry = CurrentController.ReadFirmware(0, (uint)binSize);
                 bWriter.Write(arrByteAry);
             }
             catch (Exception ex)
@@ -1001,7 +995,6 @@ namespace FlashTBT_100
         /// </summary>
         private void timer2_handler(object sender, EventArgs e)
         {
-            ShwMsgCallback delg1 = new ShwMsgCallback(delg_ShwMsg);
             ShwPrgCallback delg2 = new ShwPrgCallback(delg_ShwPrg);
 
             if(IsDuringFWUpdate == true)
