@@ -131,10 +131,10 @@ namespace FlashTBT_100
             }
             // Only the first *.bin in the executable's folder is preselected. The user can still
             // choose a different file.
-            string[] filetypes = Directory.GetFiles(CurrentPath, "*.bin");
-            if (filetypes.Length > 0)
+            string[] binFiles = Directory.GetFiles(CurrentPath, "*.bin");
+            if (binFiles.Length > 0)
             {
-                txb_selectBin.Text = bin_file = filetypes[0];
+                txb_selectBin.Text = bin_file = binFiles[0];
             }
             
             // If no controller is found, the process exits here, as it does for an unsupported OS.
